@@ -56,7 +56,7 @@ public class HealthHaver : MonoBehaviour
     public void ApplyDamage(float damage, Vector2 direction, string sourceName, CoreDamageTypes damageTypes,
         DamageCategory damageCategory, bool ignoreInvulnerabilityFrames)
     {
-        if (IsDead || (!IsVulnerable && damageCategory != DamageCategory.Unstoppable)) return;
+        if (!IsVulnerable && damageCategory != DamageCategory.Unstoppable) return;
         damageTaken = Math.Min(MaxHealth, damageTaken + damage);
     }
 }

@@ -10,13 +10,7 @@ namespace UnityEngine
 {
     public class Object
     {
-        string objectName;
-
-        public virtual string name
-        {
-            get { return objectName; }
-            set { objectName = value; }
-        }
+        public virtual string name { get; set; }
 
         // Destruction is deferred to the end of the frame, as in the engine. Only whole game objects
         // are destroyed in this stand-in.
