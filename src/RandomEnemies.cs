@@ -476,7 +476,7 @@ namespace RandomEnemies
             // guarded section leaves that section still guarded when it returns.
             bool wasBusy = busy;
             busy = true;
-            try { string dummy; return PickRandomPrefab(out dummy); }
+            try { return PickRandomPrefab(out _); }
             finally { busy = wasBusy; }
         }
 
@@ -498,8 +498,7 @@ namespace RandomEnemies
                 }
                 // Lookups from companions, shops and NPCs are left alone.
                 if (FromFriendlyCode()) return;
-                string pickedGuid;
-                AIActor random = PickRandomPrefab(out pickedGuid);
+                AIActor random = PickRandomPrefab(out _);
                 if (random == null)
                 {
                     LogSkip("no valid replacement found");
