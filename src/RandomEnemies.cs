@@ -623,8 +623,8 @@ namespace RandomEnemies
                     if (prefab == null) break;
                     // Extras land at a random point within 2 units of the source enemy.
                     Vector2 spawn = pos + UnityEngine.Random.insideUnitCircle * 2f;
-                    AIActor an = AIActor.Spawn(prefab, spawn, room, true);
-                    if (an != null) extras++;
+                    AIActor spawned = AIActor.Spawn(prefab, spawn, room, true);
+                    if (spawned != null) extras++;
                 }
                 if (RandomEnemiesPlugin.DebugLogging.Value && extras > 0)
                     RandomEnemiesPlugin.Log.LogInfo("[RE] Multiplier: " + __instance.name
